@@ -102,6 +102,7 @@ namespace StepperDrivers
 						if(response.Contains("SC="))
 						{
 							Port = port;
+							ConnectionName = port.PortName;
 							Address = adr;
 							// The drive is switched to the fast rate even when it was found at
 							// 115200, and the port is then reopened at 115200 to match.
@@ -900,7 +901,7 @@ namespace StepperDrivers
 						Port.DiscardInBuffer();
 						return;
 					}
-
+					throw new IOException("Enable Fail");
 				}
 				else
 				{
