@@ -109,7 +109,7 @@ namespace StepperDrivers.Tests
 		}
 
 		[Fact]
-		public void FailuresReachTheCaller()
+		public async Task FailuresReachTheCaller()
 		{
 			IOException refused = Assert.Throws<IOException>(() => Stepper.DefineLimits(9));
 			Assert.Equal("DefineLimits Fail", refused.Message);
@@ -135,7 +135,7 @@ namespace StepperDrivers.Tests
 					}
 				}, TaskCreationOptions.LongRunning);
 			}
-			Task.WaitAll(threads);
+			await Task.WhenAll(threads);
 			Assert.Equal(40, Stepper.GetPos());
 		}
 	}

@@ -93,7 +93,7 @@ namespace Stubs
 							return "?";
 						break;
 					case "DL":
-						if(int.Parse(value) < 0 || int.Parse(value) > 8)
+						if(int.Parse(value) is < 0 or > 8)
 							return "?";
 						break;
 					case "IH":
