@@ -85,9 +85,6 @@ namespace Stubs
 					case "SKD":
 						Jogging = false;
 						return "%";
-					case "CS":
-						command = "JS";
-						break;
 					case "FS":
 						if(!Regex.IsMatch(value, "^[0-9]+[HL]$"))
 							return "?";
@@ -103,6 +100,10 @@ namespace Stubs
 						OutputHigh = command == "IH";
 						return "%";
 					case "ME":
+						break;
+					case "CS":
+						command = "JS";
+						goto case "JS";
 					case "DI":
 					case "SI":
 					case "EG":
@@ -112,6 +113,7 @@ namespace Stubs
 					case "AM":
 					case "JA":
 					case "JS":
+						double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
 						break;
 					case "SC":
 						return "SC=" + (Jogging ? 16 : 0);
@@ -130,8 +132,6 @@ namespace Stubs
 					default:
 						return "?";
 				}
-				if(command != "FS" && command != "ME")
-					double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
 				Values[command] = value;
 				return "%";
 			}
