@@ -83,8 +83,16 @@ namespace StepperDrivers
 				port.NewLine = EolChar;
 				port.ReadTimeout = Timeout;
 				// The port is opened before the baud loop, so the rate is changed on an open port;
-				// on a failed search only this port is closed.
-				port.Open();
+				// on a failed search only this port is closed. A port that can't be opened is passed
+				// over.
+				try
+				{
+					port.Open();
+				}
+				catch(Exception exp) when(exp is UnauthorizedAccessException || exp is IOException)
+				{
+					continue;
+				}
 				port.DiscardOutBuffer();
 				port.DiscardInBuffer();
 
@@ -135,6 +143,11 @@ namespace StepperDrivers
 					catch(TimeoutException)
 					{
 						Logger.Trace("No Response");
+					}
+					catch(Exception)
+					{
+						port.Close();
+						throw;
 					}
 				}
 				port.DiscardOutBuffer();
@@ -502,9 +515,9 @@ namespace StepperDrivers
 				{
 					retStr = retStr.Substring(startStr.Length);
 
-					// Unlike position, velocity is parsed as a decimal number using the current
-					// culture.
-					double val = Convert.ToDouble(retStr);
+					// Unlike position, velocity is parsed as a decimal number, with a point as the
+					// separator.
+					double val = Convert.ToDouble(retStr, CultureInfo.InvariantCulture);
 					Logger.Trace($"ADStepper converted value velocity: {val}");
 
 					return val;
@@ -520,7 +533,7 @@ namespace StepperDrivers
 		{
 			try
 			{
-				string mesOut = Address + "FL" + steps.ToString();
+				string mesOut = Address + "FL" + steps.ToString(CultureInfo.InvariantCulture);
 
 				string retStr = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, mesOut, "ADStepper", Logger);
 				if(retStr == Address + "%")
@@ -542,7 +555,7 @@ namespace StepperDrivers
 		{
 			try
 			{
-				string mesOut = Address + "FP" + steps.ToString();
+				string mesOut = Address + "FP" + steps.ToString(CultureInfo.InvariantCulture);
 
 				string retStr = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, mesOut, "ADStepper", Logger);
 				if(retStr == Address + "%" || retStr == Address + "*")			//either one acknowledges
@@ -564,9 +577,9 @@ namespace StepperDrivers
 		{
 			try
 			{
-				// The value is rounded to 4 decimals but formatted in the current culture, which
-				// may use a comma as the separator.
-				string mesOut = Address + "AC" + Math.Round(value, 4).ToString();
+				// The value is rounded to 4 decimals and formatted with a point as the separator,
+				// whatever the current culture.
+				string mesOut = Address + "AC" + Math.Round(value, 4).ToString(CultureInfo.InvariantCulture);
 
 				string retStr = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, mesOut, "ADStepper", Logger);
 				if(retStr == Address + "%")
@@ -588,7 +601,7 @@ namespace StepperDrivers
 		{
 			try
 			{
-				string mesOut = Address + "AM" + Math.Round(value, 4).ToString();
+				string mesOut = Address + "AM" + Math.Round(value, 4).ToString(CultureInfo.InvariantCulture);
 
 				string retStr = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, mesOut, "ADStepper", Logger);
 				if(retStr == Address + "%")
@@ -610,7 +623,7 @@ namespace StepperDrivers
 		{
 			try
 			{
-				string mesOut = Address + "DE" + Math.Round(value, 4).ToString();
+				string mesOut = Address + "DE" + Math.Round(value, 4).ToString(CultureInfo.InvariantCulture);
 
 				string retStr = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, mesOut, "ADStepper", Logger);
 				if(retStr == Address + "%")
@@ -632,7 +645,7 @@ namespace StepperDrivers
 		{
 			try
 			{
-				string mesOut = Address + "JA" + Math.Round(value, 4).ToString();
+				string mesOut = Address + "JA" + Math.Round(value, 4).ToString(CultureInfo.InvariantCulture);
 				
 
 				string retStr = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, mesOut, "ADStepper", Logger);
@@ -655,7 +668,7 @@ namespace StepperDrivers
 		{
 			try
 			{
-				string mesOut = Address + "JS" + Math.Round(value, 4).ToString();
+				string mesOut = Address + "JS" + Math.Round(value, 4).ToString(CultureInfo.InvariantCulture);
 
 				string retStr = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, mesOut, "ADStepper", Logger);
 				if(retStr == Address + "%")
@@ -679,7 +692,7 @@ namespace StepperDrivers
 			{
 				// This uses 5 decimals, unlike the other speed commands, and is sent without going
 				// through the handler.
-				string mesOut = Address + "CS" + Math.Round(value, 5).ToString();
+				string mesOut = Address + "CS" + Math.Round(value, 5).ToString(CultureInfo.InvariantCulture);
 
 				Port.WriteLine(mesOut);
 				string retStr = Port.ReadLine();
@@ -794,7 +807,7 @@ namespace StepperDrivers
 		{
 			try
 			{
-				string mesOut = Address + "SP" + postion.ToString();
+				string mesOut = Address + "SP" + postion.ToString(CultureInfo.InvariantCulture);
 
 				string retStr = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, mesOut, "ADStepper", Logger);
 				if(retStr == Address + "%")
@@ -816,7 +829,7 @@ namespace StepperDrivers
 		{
 			try
 			{
-				string mesOut = Address + "VE" + Math.Round(velocity, 4).ToString();
+				string mesOut = Address + "VE" + Math.Round(velocity, 4).ToString(CultureInfo.InvariantCulture);
 
 				string retStr = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, mesOut, "ADStepper", Logger);
 				if(retStr == Address + "%" || retStr == Address + "*")			//either one acknowledges
@@ -860,7 +873,7 @@ namespace StepperDrivers
 		{
 			try
 			{
-				string mesOut = Address + "DI" + dist.ToString();
+				string mesOut = Address + "DI" + dist.ToString(CultureInfo.InvariantCulture);
 
 				string retStr = MessageHandler.SendSerialMessageWithLoggingAndGetResponse(Port, mesOut, "ADStepper", Logger);
 				if(retStr == Address + "%" || retStr == Address + "*")			//either one acknowledges

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using GeneralEventArg;
@@ -33,6 +34,21 @@ namespace StepperDrivers.Tests
 		{
 			Assert.Equal("/dev/ttyUSB90", Stepper.ConnectionName);
 			Stepper.Dispose();
+			// A listed port that can't be opened, here one that is no serial port, is passed over
+			// when it is tried first. The system lists the ports that stubs/virtual-port.sh lays.
+			Directory.CreateDirectory("/sys/class/tty/ttyUSB89/device/tty");
+			File.CreateSymbolicLink("/dev/ttyUSB89", "/dev/null");
+			try
+			{
+				IStepperDriver found = new ADStepper("1", "USB89");
+				Assert.Equal("/dev/ttyUSB90", found.ConnectionName);
+				found.Dispose();
+			}
+			finally
+			{
+				File.Delete("/dev/ttyUSB89");
+				Directory.Delete("/sys/class/tty/ttyUSB89", true);
+			}
 			IOException exp = Assert.Throws<IOException>(() => new ADStepper("2"));
 			Assert.Equal("Couldn't find ADStepper", exp.Message);
 		}
@@ -40,6 +56,8 @@ namespace StepperDrivers.Tests
 		[Fact]
 		public void MovesAndPositionReadBack()
 		{
+			// This culture writes a negative number with a minus sign that the drive doesn't read.
+			CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
 			Stepper.MoveTo(100);
 			Stepper.MoveBy(-30);
 			Assert.Equal(70, Stepper.GetPos());
@@ -53,6 +71,8 @@ namespace StepperDrivers.Tests
 		[Fact]
 		public void MotionSettingsReachTheDrive()
 		{
+			// This culture writes and reads a comma as the decimal separator.
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 			Stepper.SetVelocity(2.5);
 			Stepper.SetAccel(12.34567);
 			Stepper.SetDecel(8);
@@ -70,6 +90,7 @@ namespace StepperDrivers.Tests
 		[Fact]
 		public void JogStartsChangesSpeedAndEnds()
 		{
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 			Stepper.SetJogSpeed(5);
 			Stepper.SetJogAcc(20);
 			Assert.Equal("20", Drive.Values["JA"]);
@@ -106,6 +127,8 @@ namespace StepperDrivers.Tests
 			Assert.Equal("3H", Drive.Values["FS"]);
 			Assert.Equal("1", Drive.Values["SI"]);
 			Assert.True(Drive.Values.ContainsKey("ME"));
+			Drive.Fault = true;
+			Assert.Equal("Enable Fail", Assert.Throws<IOException>(() => Stepper.SetEnable(1)).Message);
 		}
 
 		[Fact]

@@ -22,6 +22,10 @@ namespace Stubs
 		public long Analog;
 		public int Inputs;
 		/// <summary>
+		/// Set by a test: a drive fault, under which the motor can't be enabled and ME is refused.
+		/// </summary>
+		public bool Fault;
+		/// <summary>
 		/// The value of each acknowledged command that stores one, by command: "VE", "JS", "DL" and so on.
 		/// </summary>
 		public Dictionary<string, string> Values = new Dictionary<string, string>();
@@ -100,6 +104,8 @@ namespace Stubs
 						OutputHigh = command == "IH";
 						return "%";
 					case "ME":
+						if(Fault)
+							return "?";
 						break;
 					case "CS":
 						command = "JS";
