@@ -326,9 +326,7 @@ namespace StepperDrivers
 			
 			// Bit 4 of the status word is read as the moving flag. BitArray indexes from the least
 			// significant bit, so status 16 means moving.
-			bool moving = status.Get(4);
-
-			return moving;
+			return status.Get(4);
 		}
 
 
@@ -440,7 +438,6 @@ namespace StepperDrivers
 
 			try
 			{
-				double val;
 				string mesOut = Address + "IA";
 
 				// This goes straight to the port rather than through the handler, so the exchange
@@ -457,9 +454,7 @@ namespace StepperDrivers
 					retStr = retStr.Substring(startStr.Length);
 					// The reply is hexadecimal, so "IA=00FF" gives 255. Non-hex text throws
 					// FormatException, which is not wrapped.
-					val = Convert.ToDouble(Convert.ToInt32(retStr, 16));
-
-					return val;
+					return Convert.ToInt32(retStr, 16);
 				}
 			}
 			catch(Exception exp) when(exp is InvalidOperationException || exp is TimeoutException)
@@ -487,7 +482,7 @@ namespace StepperDrivers
 					retStr = retStr.Substring(startStr.Length);
 					// The reply is parsed as hex into an int, so "IP=FFFFFFFF" gives -1 and the
 					// two's-complement sign is kept.
-					val = Convert.ToDouble(int.Parse(retStr, System.Globalization.NumberStyles.HexNumber));
+					val = int.Parse(retStr, NumberStyles.HexNumber);
 					Logger.Trace($"ADStepper converted value position: {val}");
 					return val;
 				}
@@ -1008,9 +1003,7 @@ namespace StepperDrivers
 					retStr = retStr.Split('=')[1];
 					// The status is parsed as a decimal integer into a 32-bit BitArray, so "SC=16"
 					// sets only bit 4.
-					BitArray ret = new BitArray(new int[] { int.Parse(retStr) });
-
-					return ret;
+					return new BitArray(new int[] { int.Parse(retStr) });
 				}
 			}
 			catch(TimeoutException)
